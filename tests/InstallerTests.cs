@@ -14,11 +14,11 @@ using Xunit;
 public sealed class CentralFixture : IDisposable
 {
     public static readonly string Repo = Enumerable.Repeat(0, 8).Aggregate(new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory), (d, _) => File.Exists(Path.Combine(d.FullName, "stubs", "central")) ? d : d.Parent).FullName;
-    public readonly string Packages = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "central-" + Guid.NewGuid().ToString("N"))).FullName, PathWithoutStubs = Environment.GetEnvironmentVariable("PATH");
+    public readonly string Packages = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "central-" + Guid.NewGuid().ToString("N"))).FullName, PathWithoutStubs = Environment.GetEnvironmentVariable("PATH"), PathWithStubs = Path.Combine(Repo, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
     private readonly Process central;
     public CentralFixture()
     {
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs") + Path.PathSeparator + PathWithoutStubs);
+        Environment.SetEnvironmentVariable("PATH", PathWithStubs);
         central = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "stubs", "central") + "\" \"" + Packages + "\"") { UseShellExecute = false });
         for (var tries = 0; ; tries++) { try { using (new TcpClient("127.0.0.1", 443)) break; } catch (SocketException) when (tries < 360 && !central.HasExited) { Thread.Sleep(500); } }
     }
@@ -82,7 +82,7 @@ public sealed class InstallerTests : IClassFixture<CentralFixture>, IDisposable
         Assert.Equal("Executável oficial não encontrado: " + Exe, Assert.ThrowsAny<Exception>(() => Call("Install", zip, Exe, App, Link)).Message);
         Assert.Equal(new[] { "antigo.dll" }, Directory.GetFiles(App).Select(Path.GetFileName));
         Package(zip, Exe); Environment.SetEnvironmentVariable("PATH", central.PathWithoutStubs);
-        try { Assert.ThrowsAny<Exception>(() => Call("Install", zip, Exe, App, Link)); } finally { Environment.SetEnvironmentVariable("PATH", Path.Combine(CentralFixture.Repo, "stubs") + Path.PathSeparator + central.PathWithoutStubs); }
+        try { Assert.ThrowsAny<Exception>(() => Call("Install", zip, Exe, App, Link)); } finally { Environment.SetEnvironmentVariable("PATH", central.PathWithStubs); }
         Assert.Equal(new[] { "antigo.dll" }, Directory.GetFiles(App).Select(Path.GetFileName)); Assert.False(Directory.Exists(App + ".previous"));
     }
 }
