@@ -38,7 +38,9 @@ public sealed class InstallerTests : IClassFixture<CentralFixture>, IDisposable
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; ServicePointManager.Expect100Continue = false;
         Directory.CreateDirectory(App); File.WriteAllText(Path.Combine(App, "antigo.dll"), "antigo"); Directory.CreateDirectory(Beside); File.WriteAllText(Path.Combine(Beside, "banco.db"), "banco");
     }
-    public void Dispose() { Environment.CurrentDirectory = previous; Directory.Delete(scratch, true); }
+    public void Dispose() { Environment.CurrentDirectory = previous; Chattr("-R -i", scratch); Directory.Delete(scratch, true); }
+    // chattr +i makes a file that even root can't delete, as a locked or read-only file on Windows.
+    private static void Chattr(string flags, string path) { using (var p = Process.Start(new ProcessStartInfo("chattr", flags + " \"" + path + "\"") { UseShellExecute = false })) p.WaitForExit(); }
 
     private static string[] Urls(string name) => (string[])Installer.DeclaringType.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
     private object Call(string method, params object[] args)
@@ -84,5 +86,11 @@ public sealed class InstallerTests : IClassFixture<CentralFixture>, IDisposable
         Package(zip, Exe); Environment.SetEnvironmentVariable("PATH", central.PathWithoutStubs);
         try { Assert.ThrowsAny<Exception>(() => Call("Install", zip, Exe, App, Link)); } finally { Environment.SetEnvironmentVariable("PATH", central.PathWithStubs); }
         Assert.Equal(new[] { "antigo.dll" }, Directory.GetFiles(App).Select(Path.GetFileName)); Assert.False(Directory.Exists(App + ".previous"));
+        // A stale App.previous that can't be deleted stops the install before App is touched.
+        Directory.CreateDirectory(App + ".previous"); File.WriteAllText(Path.Combine(App + ".previous", "preso.dll"), "preso"); Chattr("+i", Path.Combine(App + ".previous", "preso.dll"));
+        Assert.ThrowsAny<Exception>(() => Call("Install", zip, Exe, App, Link)); Assert.Equal(new[] { "antigo.dll" }, Directory.GetFiles(App).Select(Path.GetFileName));
+        // Once the new App is in place, a file of the old one that can't be deleted leaves App.previous behind and keeps the new App.
+        Chattr("-R -i", scratch); Directory.Delete(App + ".previous", true); Chattr("+i", Path.Combine(App, "antigo.dll"));
+        Call("Install", zip, Exe, App, Link); Assert.True(File.Exists(Path.Combine(App, Exe)));
     }
 }
