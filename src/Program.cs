@@ -62,8 +62,8 @@ internal static class Program
             Exception last=null;
             foreach(var url in urls){
                 try{
-                    var r=(HttpWebRequest)WebRequest.Create(url); r.Method="GET"; r.Timeout=30000; r.ReadWriteTimeout=90000; r.UserAgent="EVVONEX-OS-Installer/2.0"; r.KeepAlive=false;
-                    using(var response=(HttpWebResponse)r.GetResponse()){ if(response.StatusCode!=HttpStatusCode.OK) throw new Exception("Servidor respondeu "+(int)response.StatusCode); var hash=response.Headers["x-bf-sha256"] ?? ""; if(string.IsNullOrWhiteSpace(hash)) throw new Exception("A Central não informou a assinatura SHA-256 de "+label); using(var input=response.GetResponseStream())using(var out1=File.Create(output)){ var b=new byte[131072]; int n; while((n=input.Read(b,0,b.Length))>0) out1.Write(b,0,n);} return hash; }
+                    var request=(HttpWebRequest)WebRequest.Create(url); request.Method="GET"; request.Timeout=30000; request.ReadWriteTimeout=90000; request.UserAgent="EVVONEX-OS-Installer/2.0"; request.KeepAlive=false;
+                    using(var response=(HttpWebResponse)request.GetResponse()){ if(response.StatusCode!=HttpStatusCode.OK) throw new Exception("Servidor respondeu "+(int)response.StatusCode); var hash=response.Headers["x-bf-sha256"] ?? ""; if(string.IsNullOrWhiteSpace(hash)) throw new Exception("A Central não informou a assinatura SHA-256 de "+label); using(var input=response.GetResponseStream())using(var file=File.Create(output)){ var b=new byte[131072]; int n; while((n=input.Read(b,0,b.Length))>0) file.Write(b,0,n);} return hash; }
                 }catch(Exception ex){ last=ex; Log(url+": "+ex.Message);}
             }
             throw new Exception("A Central não disponibilizou o pacote de "+label+" por HTTPS nem HTTP.",last);
